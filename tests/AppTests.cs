@@ -28,11 +28,11 @@ namespace TaskbarObvofen.Tests
             if (_app != null) _app.ExitThread();
         }
 
-        MonitorApp Start(string ini = null)
+        void Start(string ini = null)
         {
-            if (_app != null) _app.ExitThread();
+            Dispose();
             TempHome.Reset(ini);
-            return _app = new MonitorApp();
+            _app = new MonitorApp();
         }
 
         static T Get<T>(object o, string field)
