@@ -6,7 +6,7 @@ using System.IO;
 using Microsoft.Win32;
 using System.Windows.Forms;
 
-namespace TaskbarObvofen {
+namespace TaskbarObvofen.Legacy {
     // Persisted user preferences in %AppData%\TaskbarObvofen\settings.ini
     // (simple key=value). Autostart is managed separately with the
     // CurrentUser\Software\Microsoft\Windows\CurrentVersion\Run registry key.
