@@ -37,9 +37,9 @@ namespace TaskbarObvofen {
             }
         }
 
-        static string Path_
+        static string FilePath
         {
-            get { return System.IO.Path.Combine(Dir, "settings.ini"); }
+            get { return Path.Combine(Dir, "settings.ini"); }
         }
 
         /// <summary>
@@ -52,8 +52,8 @@ namespace TaskbarObvofen {
             var s = new Settings();
             try
             {
-                if (!File.Exists(Path_)) return s;
-                foreach (string raw in File.ReadAllLines(Path_))
+                if (!File.Exists(FilePath)) return s;
+                foreach (string raw in File.ReadAllLines(FilePath))
                 {
                     string line = raw.Trim();
                     int eq = line.IndexOf('=');
@@ -167,7 +167,7 @@ namespace TaskbarObvofen {
                 sb.AppendLine();
                 sb.AppendLine("WarnPercent        = " + WarnPercent);
                 sb.AppendLine("CriticalPercent    = " + CritPercent);
-                File.WriteAllText(Path_, sb.ToString());
+                File.WriteAllText(FilePath, sb.ToString());
             }
             catch (Exception) { /* saving is best-effort; never crash the app */ }
         }
