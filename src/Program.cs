@@ -418,8 +418,8 @@ namespace TaskbarObvofen
                         {
                             using (Brush b = new SolidBrush(palette[seg.Level]))
                             {
-                                g.DrawString(seg.Text, _font, shade, x + 1f, 2f, _format);
-                                g.DrawString(seg.Text, _font, b, x, 1f, _format);
+                                g.DrawString(seg.Text, _font, shade, x + 1f, PadY + 1f, _format);
+                                g.DrawString(seg.Text, _font, b, x, PadY, _format);
                             }
                             x += charWidth * seg.Text.Length;
                         }
