@@ -480,8 +480,7 @@ namespace TaskbarObvofen
                                  wa.Bottom - size.Height - 8);
             }
 
-            Native.RECT notify;
-            notify = new Native.RECT();
+            Native.RECT notify = new Native.RECT();
             IntPtr trayNotify = Native.FindWindowEx(shellTray, IntPtr.Zero, "TrayNotifyWnd", null);
             bool haveNotify = (trayNotify != IntPtr.Zero &&
                                Native.GetWindowRect(trayNotify, out notify));
@@ -616,7 +615,7 @@ namespace TaskbarObvofen
                 }
                 // The counter measures idle time, so usage is 100 minus idle. For example, 12.4%
                 // idle gives 88. Clamping absorbs counter values slightly outside 0-100.
-                int pct = (int)Math.Round(100.0 - (double)_diskCounter.NextValue());
+                int pct = (int)Math.Round(100.0 - _diskCounter.NextValue());
                 Disk = Math.Max(0, Math.Min(100, pct));
             }
             catch (Exception)
