@@ -473,11 +473,11 @@ namespace TaskbarObvofen
             {
                 // Not explorer.exe's shell. Bottom-right of the primary screen
                 // is a safe, always-visible home.
-                Rectangle wa = Screen.PrimaryScreen.Bounds;
+                Rectangle bounds = Screen.PrimaryScreen.Bounds;
                 // In the fallback position, the offset shifts the text left from a point 200 px
                 // inside the right edge.
-                return new Point(wa.Right - size.Width - 200 - offsetX,
-                                 wa.Bottom - size.Height - 8);
+                return new Point(bounds.Right - size.Width - 200 - offsetX,
+                                 bounds.Bottom - size.Height - 8);
             }
 
             Native.RECT notify = new Native.RECT();
